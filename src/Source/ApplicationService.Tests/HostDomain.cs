@@ -14,14 +14,13 @@ namespace Nokia.ApplicationService.Tests
         private readonly AppDomain domain;
 
         /// <summary>
-        /// Initializes a new instance of the <see cref="HostDomain"/> class and starts the host with the given arguments.
+        /// Initializes a new instance of the <see cref="HostDomain"/> class and starts the host with no argument.
         /// </summary>
-        /// <param name="args">The command line arguments.</param>
-        public HostDomain(params string[] args)
+        public HostDomain()
         {
             domain = AppDomain.CreateDomain("ApplicationService host", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
             Runner = (HostRunner)domain.CreateInstanceAndUnwrap(typeof(HostRunner).Assembly.FullName, typeof(HostRunner).FullName);
-            Runner.Start(args);
+            Runner.Start();
         }
 
         /// <summary>
@@ -79,13 +78,12 @@ namespace Nokia.ApplicationService.Tests
         }
 
         /// <summary>
-        /// Starts Main with the given arguments.
+        /// Starts Main with no argument.
         /// </summary>
-        /// <param name="args">The command line arguments.</param>
-        public void Start(string[] args)
+        public void Start()
         {
             Trace.Listeners.Add(new TextWriterTraceListener(tracesWriter));
-            mainThread = new Thread(() => ApplicationServiceServer.Main(args));
+            mainThread = new Thread(() => ApplicationServiceServer.Main(new string[0]));
             mainThread.Start();
         }
 

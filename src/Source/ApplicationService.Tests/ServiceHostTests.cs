@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Http;
 using System.Runtime.Serialization.Formatters;
@@ -30,10 +29,8 @@ namespace Nokia.ApplicationService.Tests
         [Fact]
         public void StartServesMainServiceAndStartsEveryService()
         {
-            using (var started = new EventWaitHandle(false, EventResetMode.ManualReset, "ApplicationService_start"))
-            using (var host = new HostDomain())
+            using (var host = StartHost())
             {
-                Assert.True(started.WaitOne(10000));
                 Assert.Equal(2222, host.Runner.LocatorPort);
                 Assert.Equal(0, Connect().RefCount);
                 foreach (var service in new[] { "Main", "Connectivity", "Omsi" })
