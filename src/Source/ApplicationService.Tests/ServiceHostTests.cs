@@ -2,10 +2,13 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
+using System.Net;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Http;
 using System.Runtime.Serialization.Formatters;
 using System.Threading;
+using System.Threading.Tasks;
 using Nokia.ApplicationService.Services;
 using Xunit;
 
@@ -131,6 +134,43 @@ namespace Nokia.ApplicationService.Tests
 
                 Assert.True(host.Runner.WaitForExit(10000));
                 Assert.Contains("PollClients, no more clients found", host.Runner.Traces);
+            }
+        }
+
+        [Fact]
+        public void PollingGoesOnWhileClientsAttachAndRelease()
+        {
+            var exitedIds = new List<int>();
+            for (var i = 0; i < 9; i++)
+            {
+                var exited = Process.Start("true");
+                exited.WaitForExit();
+                exitedIds.Add(exited.Id);
+            }
+
+            // Let the clients' calls reach the host at the same time.
+            ServicePointManager.DefaultConnectionLimit = 16;
+            ThreadPool.SetMinThreads(32, 32);
+
+            using (var host = StartHost())
+            {
+                var service = Connect();
+                service.TraceFired += new TraceSink().OnTraceFired;
+                service.AddRef(exitedIds[0]);
+                service.AddRef(ClientProcessId);
+
+                var attaching = Stopwatch.StartNew();
+                Parallel.ForEach(exitedIds.Skip(1), id =>
+                {
+                    while (attaching.ElapsedMilliseconds < 2500)
+                    {
+                        service.AddRef(id);
+                        service.Release(id);
+                    }
+                });
+
+                Assert.Equal(2, service.RefCount);
+                Assert.False(host.Runner.WaitForExit(0));
             }
         }
 

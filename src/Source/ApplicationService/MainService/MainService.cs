@@ -131,23 +131,26 @@ namespace Nokia.ApplicationService.Services
         /// </returns>
         public int AddRef(int processId)
         {
-            if (!clientprocessIdList.Contains(processId))
+            lock (clientprocessIdList)
             {
-                Trace.Listeners.Add(new ApplicationServiceTraceListener(processId));
-
-                clientprocessIdList.Add(processId);
-
-                if (!isClientPollStarted)
+                if (!clientprocessIdList.Contains(processId))
                 {
-                    var poll = new Thread(PollClients)
-                                   {
-                                       IsBackground = true
-                                   };
+                    Trace.Listeners.Add(new ApplicationServiceTraceListener(processId));
 
-                    poll.Start();
+                    clientprocessIdList.Add(processId);
+
+                    if (!isClientPollStarted)
+                    {
+                        var poll = new Thread(PollClients)
+                                       {
+                                           IsBackground = true
+                                       };
+
+                        poll.Start();
+                    }
+
+                    TraceSystemInformation(processId.ToString());
                 }
-
-                TraceSystemInformation(processId.ToString());
             }
 
             lock (sync)
@@ -172,11 +175,14 @@ namespace Nokia.ApplicationService.Services
         /// </returns>
         public int Release(int processId)
         {
-            if (clientprocessIdList.Contains(processId))
+            lock (clientprocessIdList)
             {
-                clientprocessIdList.Remove(processId);
+                if (clientprocessIdList.Contains(processId))
+                {
+                    clientprocessIdList.Remove(processId);
 
-                Trace.Listeners.Remove(processId.ToString());
+                    Trace.Listeners.Remove(processId.ToString());
+                }
             }
 
             lock (sync)
@@ -331,18 +337,21 @@ namespace Nokia.ApplicationService.Services
                     clientCount = clientprocessIdList.Count;
                 }
 
-                foreach (var itemId in clientprocessIdList)
+                lock (clientprocessIdList)
                 {
-                    try
+                    foreach (var itemId in clientprocessIdList)
                     {
-                        Process.GetProcessById(itemId);
-                        existingClient = true;
-                        break;
-                    }
-                    catch (ArgumentException ex)
-                    {
-                        // Non-existing process ID caused this exception.
-                        Trace.TraceWarning(ex.ToString());
+                        try
+                        {
+                            Process.GetProcessById(itemId);
+                            existingClient = true;
+                            break;
+                        }
+                        catch (ArgumentException ex)
+                        {
+                            // Non-existing process ID caused this exception.
+                            Trace.TraceWarning(ex.ToString());
+                        }
                     }
                 }
             }
