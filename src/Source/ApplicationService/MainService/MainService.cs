@@ -287,8 +287,8 @@ namespace Nokia.ApplicationService.Services
         {
             // as a solution to ACT-3516 to keep alive at least once to be sure of connections to be alive, even if client
             // exits too quickly.
-            var startuvEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "ApplicationService_startUpEvent");
-            startuvEvent.WaitOne();
+            var startupEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "ApplicationService_startUpEvent");
+            startupEvent.WaitOne();
 
             do
             {
