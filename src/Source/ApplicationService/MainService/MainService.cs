@@ -207,8 +207,7 @@ namespace Nokia.ApplicationService.Services
         /// <returns>port number</returns>
         internal string GetNextFreePort()
         {
-            var temp = freePortCounter++;
-            return temp.ToString();
+            return (freePortCounter++).ToString();
         }
 
         /// <summary>
